@@ -1,0 +1,3 @@
+namespace MZ700GraphicConverterCs;
+
+public enum PaleCorrectionMode { Rgb, Luminance }

@@ -1,0 +1,3 @@
+namespace MZ700GraphicConverterCs;
+
+public enum PreviewPane { Source, Prepared, Results }

@@ -1,0 +1,3 @@
+namespace MZ700GraphicConverterCs;
+
+public enum ResizeMode { Stretch, FitWidth, FitHeight, OriginalSize }
