@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace MZ700GraphicConverterCs;
 
-public sealed class SelectionPictureBox : PictureBox
+public sealed partial class SelectionPictureBox : PictureBox
 {
     private Point? anchor;
     private Rectangle? movingSelection;

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Text.Json;
-using PhotoSauce.MagicScaler;
 using System.Windows.Forms;
 
 namespace MZ700GraphicConverterCs;
