@@ -1,0 +1,14 @@
+namespace MZ700GraphicConverterCs;
+
+internal static class Program
+{
+    /// <summary>
+    /// Windows Forms and its file dialogs require a single-threaded apartment.
+    /// </summary>
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new MainForm(WindowPlacementStore.CreateDefault()));
+    }
+}
