@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using Xunit;
+
+// Windows Forms runs one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class TestSupport
+{
+    /// <summary>
+    /// Runs a window test on its own STA thread, where awaited work comes back through the
+    /// Windows Forms message loop.
+    /// </summary>
+    public static void OnUiThread(Action body)
+    {
+        Exception? error = null;
+        Thread thread = new(() =>
+        {
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                body();
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>Processes window messages until the condition holds, for at most 30 seconds.</summary>
+    public static void Until(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition() && watch.Elapsed.TotalSeconds < 30)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+
+        Assert.True(condition());
+    }
+
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    public static object? Call(object owner, string name, params object[] arguments) =>
+        owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, arguments);
+
+    /// <summary>The control under the parent that shows the text, as a user finds it.</summary>
+    public static T Find<T>(Control parent, string text) where T : Control =>
+        Descendants(parent).OfType<T>().First(control => control.Text == text);
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
+
+    public static string TempDirectory()
+    {
+        string directory = Path.Combine(Path.GetTempPath(), "mz700-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        return directory;
+    }
+}
