@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -8,28 +9,43 @@ using Xunit;
 
 internal static class TestSupport
 {
+    private static readonly BlockingCollection<Action> Work = new();
+
     /// <summary>
-    /// Runs a window test on its own STA thread, where awaited work comes back through the
-    /// Windows Forms message loop.
+    /// One STA thread runs every window test, where awaited work comes back through the Windows
+    /// Forms message loop: Mono's WinForms keeps its marshalling on the first thread that used it.
     /// </summary>
+    static TestSupport()
+    {
+        Thread thread = new(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (Action action in Work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static void OnUiThread(Action body)
     {
         Exception? error = null;
-        Thread thread = new(() =>
+        using ManualResetEventSlim done = new();
+        Work.Add(() =>
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 body();
             }
             catch (Exception ex)
             {
                 error = ex;
             }
+            finally
+            {
+                done.Set();
+            }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 

@@ -173,16 +173,19 @@ internal sealed class MainForm : Form
         transforms.Clear();
         options.CropRegion = null;
         options.CropAngleDegrees = 0;
-        ShowPicture(new Bitmap(loaded));
+        ShowPicture((Bitmap)loaded.Clone());
         ConvertAll();
     }
 
     private void Transform(RotateFlipType transform)
     {
         if (picture is null) return;
-        options.CropRegion = ImageProcessing.Apply(picture, options.CropRegion, transform);
+        // Transforms work on a fresh copy: libgdiplus (Mono) leaves a flip undone on a bitmap
+        // that has been drawn.
+        Bitmap next = (Bitmap)picture.Clone();
+        options.CropRegion = ImageProcessing.Apply(next, options.CropRegion, transform);
         transforms.Add(transform);
-        ShowPicture(picture);
+        ShowPicture(next);
         ConvertAll();
     }
 
@@ -197,7 +200,7 @@ internal sealed class MainForm : Form
         transforms.AddRange(preset.Transforms);
         if (original is not null)
         {
-            Bitmap next = new(original);
+            Bitmap next = (Bitmap)original.Clone();
             transforms.ForEach(next.RotateFlip);
             ShowPicture(next);
         }
@@ -214,7 +217,7 @@ internal sealed class MainForm : Form
     {
         session.Reset();
         source.Image = null;
-        if (!ReferenceEquals(picture, next)) picture?.Dispose();
+        picture?.Dispose();
         picture = next;
         source.Image = picture;
         ShowSelection();
