@@ -51,6 +51,10 @@ public class MainFormTests
 
             Assert.Equal(new Size(320, 200), TestSupport.Field<PictureBox>(form, "prepared").Image.Size);
             Assert.EndsWith("40x25 文字", TestSupport.Field<Label>(form, "status").Text);
+            // A bad angle is said in the status line, not thrown.
+            Options(form).CropAngleDegrees = 400;
+            TestSupport.Field<ComboBox>(form, "method").SelectedIndex = 0;
+            Assert.StartsWith("変換できません: 範囲角度", TestSupport.Field<Label>(form, "status").Text);
         });
     }
 

@@ -398,9 +398,11 @@ public sealed class Mz700Converter(string fontDirectory)
     private static float[] Mean(float[] cell, ulong mask)
     {
         var mean = new float[3];
+        float share = 1f / Count(mask);
         for (int p = 0; p < 64; p++)
         {
-            for (int c = 0; c < 3 && (mask >> p & 1) != 0; c++) mean[c] += cell[p * 3 + c] / Count(mask);
+            if ((mask >> p & 1) == 0) continue;
+            for (int c = 0; c < 3; c++) mean[c] += cell[p * 3 + c] * share;
         }
 
         return mean;
