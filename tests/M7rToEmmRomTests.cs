@@ -3,9 +3,11 @@ using System.Text;
 using M7rToEmmRom;
 using Xunit;
 
-public class M7rToEmmRomTests
+public class M7rToEmmRomTests : IDisposable
 {
     private readonly string directory = TestSupport.TempDirectory();
+
+    public void Dispose() => Directory.Delete(directory, true);
 
     /// <summary>A RIFF WAVE of mono PCM samples.</summary>
     private static byte[] Wave(byte[] samples, ushort bits = 8)
