@@ -192,9 +192,10 @@ public sealed class Mz700Converter(string fontDirectory)
                 // The channel's quantiles are moved onto the tone boundaries that matching uses, so
                 // its pixels spread evenly over dark and lit, or over dark, mesh and lit.
                 int t = thresholds[c];
+                int[] histogram = Histogram(pixels, c);
                 double[] from = options.Method.Kind == ConversionKind.Mesh
-                    ? [Quantile(pixels, c, .01), Quantile(pixels, c, 1 / 3.0), Quantile(pixels, c, 2 / 3.0), Quantile(pixels, c, .99)]
-                    : [Quantile(pixels, c, .01), Quantile(pixels, c, .5), Quantile(pixels, c, .99)];
+                    ? [Quantile(histogram, .01), Quantile(histogram, 1 / 3.0), Quantile(histogram, 2 / 3.0), Quantile(histogram, .99)]
+                    : [Quantile(histogram, .01), Quantile(histogram, .5), Quantile(histogram, .99)];
                 double[] to = options.Method.Kind == ConversionKind.Mesh ? [0, t / 2.0, (t + 255) / 2.0, 255] : [0, t, 255];
                 for (int i = c; i < pixels.Length; i += 3) pixels[i] = Levels(pixels[i], Piecewise(pixels[i], from, to));
             }
@@ -206,11 +207,13 @@ public sealed class Mz700Converter(string fontDirectory)
         {
             // A pale picture is taken as the true one mixed with white, I = J t + 255 (1 - t); its
             // darkest level gives t, per channel or from the luminance, and J is recovered. The
-            // luminance form subtracts the same amount from all three channels, so the hue stays.
+            // luminance form subtracts the same amount from all three channels, so the hue stays;
+            // its level is measured once, before any channel changes.
             double paleStrength = options.PaleStrengthPercent / 100.0;
+            int[]? luminance = options.PaleMode == PaleCorrectionMode.Luminance ? Histogram(pixels, 3) : null;
             for (int c = 0; c < 3; c++)
             {
-                double t = Math.Max(1 / 255.0, 1 - paleStrength * Quantile(pixels, options.PaleMode == PaleCorrectionMode.Luminance ? 3 : c, .005) / 255);
+                double t = Math.Max(1 / 255.0, 1 - paleStrength * Quantile(luminance ?? Histogram(pixels, c), .005) / 255);
                 for (int i = c; i < pixels.Length; i += 3) pixels[i] = Math.Clamp((float)(255 - (255 - pixels[i]) / t), 0, 255);
             }
         }
@@ -219,10 +222,12 @@ public sealed class Mz700Converter(string fontDirectory)
         {
             // Each channel is stretched from the wider of its own range and the luminance range, so
             // the picture fills 0 to 255 without a channel being pushed past the others.
-            float low = Quantile(pixels, 3, .005), high = Quantile(pixels, 3, .995);
+            int[] luminance = Histogram(pixels, 3);
+            float low = Quantile(luminance, .005), high = Quantile(luminance, .995);
             for (int c = 0; c < 3; c++)
             {
-                double[] from = [Math.Min(low, Quantile(pixels, c, .005)), Math.Max(high, Quantile(pixels, c, .995))];
+                int[] histogram = Histogram(pixels, c);
+                double[] from = [Math.Min(low, Quantile(histogram, .005)), Math.Max(high, Quantile(histogram, .995))];
                 for (int i = c; i < pixels.Length; i += 3) pixels[i] = Levels(pixels[i], Piecewise(pixels[i], from, [0, 255]));
             }
         }
@@ -231,13 +236,21 @@ public sealed class Mz700Converter(string fontDirectory)
     private static float Luminance(float[] pixels, int i) => .299f * pixels[i] + .587f * pixels[i + 1] + .114f * pixels[i + 2];
 
     /// <summary>
-    /// The level below which the fraction of the pixels lies; channel 3 is the luminance.
+    /// The pixel count of each level 0 to 255 of a channel; channel 3 is the luminance.
     /// </summary>
-    private static float Quantile(float[] pixels, int channel, double fraction)
+    private static int[] Histogram(float[] pixels, int channel)
     {
         var histogram = new int[256];
         for (int i = 0; i < pixels.Length; i += 3) histogram[(int)Math.Clamp(channel == 3 ? Luminance(pixels, i) : pixels[i + channel], 0, 255)]++;
-        long target = (long)(fraction * (pixels.Length / 3)), sum = 0;
+        return histogram;
+    }
+
+    /// <summary>
+    /// The level below which the fraction of the pixels lies.
+    /// </summary>
+    private static float Quantile(int[] histogram, double fraction)
+    {
+        long target = (long)(fraction * histogram.Sum()), sum = 0;
         for (int level = 0; level < 256; level++)
         {
             if ((sum += histogram[level]) > target) return level;
