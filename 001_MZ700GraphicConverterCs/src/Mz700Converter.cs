@@ -21,13 +21,15 @@ public sealed class Mz700Converter(string fontDirectory)
 
     private static string FontFile(FontMode mode) => mode == FontMode.European ? "font-eu.rom" : "font-jp.rom";
 
+    private string FontPath(FontMode mode) => Path.Combine(fontDirectory, FontFile(mode));
+
     /// <summary>要求したフォントの ROM がなければ、もう一方の ROM があればそれを使います。</summary>
     public FontMode ResolveFontMode(FontMode mode)
     {
         var other = mode == FontMode.European ? FontMode.Japanese : FontMode.European;
-        if (File.Exists(Path.Combine(fontDirectory, FontFile(mode)))) return mode;
-        if (File.Exists(Path.Combine(fontDirectory, FontFile(other)))) return other;
-        throw new FileNotFoundException("キャラクター ROM がありません: " + FontFile(mode), Path.Combine(fontDirectory, FontFile(mode)));
+        if (File.Exists(FontPath(mode))) return mode;
+        if (File.Exists(FontPath(other))) return other;
+        throw new FileNotFoundException("キャラクター ROM がありません: " + FontFile(mode), FontPath(mode));
     }
 
     /// <summary>
@@ -35,7 +37,7 @@ public sealed class Mz700Converter(string fontDirectory)
     /// </summary>
     private ulong[] LoadFont(FontMode mode)
     {
-        byte[] rom = File.ReadAllBytes(Path.Combine(fontDirectory, FontFile(ResolveFontMode(mode))));
+        byte[] rom = File.ReadAllBytes(FontPath(ResolveFontMode(mode)));
         if (rom.Length is not (2048 or 4096)) throw new InvalidDataException("キャラクター ROM は 256 文字または 512 文字にしてください。");
         var glyphs = new ulong[rom.Length / 8];
         for (int i = 0; i < rom.Length; i++)
@@ -285,7 +287,16 @@ public sealed class Mz700Converter(string fontDirectory)
         int checker = Array.FindIndex(font, g => g is 0xAA55AA55AA55AA55UL or 0x55AA55AA55AA55AAUL);
 
         // A channel is lit above its threshold.
-        int Code(float[] rgb, int i) => Enumerable.Range(0, 3).Sum(c => rgb[i + c] > thresholds[c] ? ChannelBits[c] : 0);
+        int Code(float[] rgb, int i)
+        {
+            int code = 0;
+            for (int c = 0; c < 3; c++)
+            {
+                if (rgb[i + c] > thresholds[c]) code |= ChannelBits[c];
+            }
+
+            return code;
+        }
 
         // The glyph and colour pair with the most pixels right. Per glyph the foreground is the
         // colour most often under its lit pixels and the background under its dark ones, except
