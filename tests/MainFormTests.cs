@@ -120,6 +120,27 @@ public class MainFormTests
     }
 
     [Fact]
+    public void FlipMirrorsTheAngleAndAPresetForAnotherSizeLeavesNoCrop()
+    {
+        WithForm(form =>
+        {
+            Open(form);
+            SelectionPictureBox source = TestSupport.Field<SelectionPictureBox>(form, "source");
+            Options(form).CropRegion = new Rectangle(0, 0, 16, 8);
+            Options(form).CropAngleDegrees = 30;
+            TestSupport.Find<Button>(form, "上下反転").PerformClick();
+            Assert.Equal((330, 330), (Options(form).CropAngleDegrees, source.SelectionAngle));
+            TestSupport.Field<TextBox>(form, "presetName").Text = "cropped";
+            TestSupport.Find<Button>(form, "プリセット保存").PerformClick();
+            using (Bitmap smaller = new(21, 13)) smaller.Save(picturePath);
+            Open(form);
+            TestSupport.Field<ComboBox>(form, "presets").SelectedIndex = 0;
+            Assert.Equal(RotateFlipType.RotateNoneFlipY, Assert.Single(TestSupport.Field<List<RotateFlipType>>(form, "transforms")));
+            Assert.Equal((null, 0, null), (Options(form).CropRegion, Options(form).CropAngleDegrees, source.Selection));
+        });
+    }
+
+    [Fact]
     public void ReopenedFormBringsBackBoundsMethodsAndLayout()
     {
         WithForm(form =>

@@ -32,17 +32,17 @@ public class RulesTests
     [Fact]
     public void CliParametersMapTheCropBackAndListOnlySwitchedOnCorrections()
     {
-        ConversionOptions options = new() { CropRegion = new Rectangle(10, 20, 30, 40) };
-        // A 640x480 picture turned right, then flipped: the crop on the 480x640 preview is undone
-        // to the input, where the command line crops before it transforms.
-        Assert.Equal("-JP -c pmm -tr 127 -tg 127 -tb 127 -resize_mode 0 -resize_filter bicubic -screen_size 40 25 -saturation 100 -z 1 -crop 20 10 40 30 -rotate right -flip horizontal",
+        ConversionOptions options = new() { CropRegion = new Rectangle(10, 20, 30, 40), CropAngleDegrees = 30 };
+        // A 640x480 picture turned right, then flipped: the crop and its angle on the 480x640
+        // preview are undone to the input, where the command line crops before it transforms.
+        Assert.Equal("-JP -c pmm -tr 127 -tg 127 -tb 127 -resize_mode 0 -resize_filter bicubic -screen_size 40 25 -saturation 100 -z 1 -crop 20 10 40 30 -crop_angle 330 -rotate right -flip horizontal",
             CliParameters.Format(options, [RotateFlipType.Rotate90FlipNone, RotateFlipType.RotateNoneFlipX], new Size(480, 640)));
         options.AutoLevels = true;
-        Assert.EndsWith("-crop 10 20 30 40 -auto_levels -levels_strength 100 -levels_midtone 50", CliParameters.Format(options));
+        Assert.EndsWith("-crop 10 20 30 40 -crop_angle 30 -auto_levels -levels_strength 100 -levels_midtone 50", CliParameters.Format(options));
         options.AutoLevels = false;
         options.PaleCorrection = true;
         options.PaleMode = PaleCorrectionMode.Luminance;
-        Assert.EndsWith("-crop 10 20 30 40 -pale_correction -pale_strength 100 -pale_mode luminance", CliParameters.Format(options));
+        Assert.EndsWith("-crop 10 20 30 40 -crop_angle 30 -pale_correction -pale_strength 100 -pale_mode luminance", CliParameters.Format(options));
         Assert.Throws<ArgumentException>(() => CliParameters.Format(options, [RotateFlipType.Rotate180FlipNone]));
     }
 

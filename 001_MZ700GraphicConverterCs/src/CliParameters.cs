@@ -57,9 +57,15 @@ public static class CliParameters
         {
             arguments.AddRange(new[] { "-crop", Invariant(cropped.X), Invariant(cropped.Y), Invariant(cropped.Width), Invariant(cropped.Height) });
         }
-        if (options.CropAngleDegrees != 0)
+        int angle = options.CropAngleDegrees;
+        // The angle is undone as well: each flip mirrors it, quarter turns keep it.
+        if (transforms is not null && transforms.Count(transform => transform is RotateFlipType.RotateNoneFlipX or RotateFlipType.RotateNoneFlipY) % 2 == 1)
         {
-            arguments.AddRange(new[] { "-crop_angle", Invariant(options.CropAngleDegrees) });
+            angle = (360 - angle) % 360;
+        }
+        if (angle != 0)
+        {
+            arguments.AddRange(new[] { "-crop_angle", Invariant(angle) });
         }
         // Transforms keep their original order and follow -crop, because the CLI crops before
         // transforming.

@@ -112,7 +112,7 @@ internal sealed class MainForm : Form
         savePreset.Click += (_, _) =>
         {
             bool saved = store.SavePreset(new ParameterPreset(presetName.Text.Trim(), options.Copy(), [.. transforms], original?.Size));
-            status.Text = saved ? "プリセットを保存しました。" : $"プリセットを保存できません (名前が空か、{WindowPlacementStore.MaximumPresets} 件を超えます)。";
+            status.Text = saved ? "プリセットを保存しました。" : $"プリセットを保存できません (名前 (1-80 文字) か設定が範囲外か、{WindowPlacementStore.MaximumPresets} 件を超えます)。";
             RefreshPresets();
         };
         deletePreset.Click += (_, _) =>
@@ -184,17 +184,26 @@ internal sealed class MainForm : Form
         // that has been drawn.
         Bitmap next = (Bitmap)picture.Clone();
         options.CropRegion = ImageProcessing.Apply(next, options.CropRegion, transform);
+        // A mirror reverses the selection's turn; quarter turns keep it.
+        if (transform is RotateFlipType.RotateNoneFlipX or RotateFlipType.RotateNoneFlipY) options.CropAngleDegrees = (360 - options.CropAngleDegrees) % 360;
         transforms.Add(transform);
         ShowPicture(next);
         ConvertAll();
     }
 
     /// <summary>
-    /// The preset's transforms are applied to the picture as it was loaded.
+    /// The preset's transforms are applied to the picture as it was loaded; its crop only to a
+    /// picture of the size it was saved for.
     /// </summary>
     private void ApplyPreset(ParameterPreset preset)
     {
         options = preset.Options.Copy();
+        if (original?.Size != preset.SourceSize)
+        {
+            options.CropRegion = null;
+            options.CropAngleDegrees = 0;
+        }
+
         grid.SelectedObject = options;
         transforms.Clear();
         transforms.AddRange(preset.Transforms);
