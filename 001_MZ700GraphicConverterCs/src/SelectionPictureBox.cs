@@ -200,7 +200,8 @@ public sealed partial class SelectionPictureBox : PictureBox
     {
         base.OnMouseCaptureChanged(e);
         // Capture lost other than by a normal release cancels the gesture. A rotation returns to
-        // its starting angle, while a move or a new selection keeps its last position.
+        // its starting angle, while a move or a new selection keeps its last position and is
+        // reported as a release would.
         if (Capture) return;
         if (rotationStartDirection is not null)
         {
@@ -208,8 +209,10 @@ public sealed partial class SelectionPictureBox : PictureBox
             SelectionAngleChanged?.Invoke(this, EventArgs.Empty);
             rotationStartDirection = null;
         }
+        var dragged = anchor is not null;
         anchor = null;
         movingSelection = null;
+        if (dragged) SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
     protected override void OnPaint(PaintEventArgs e)
