@@ -32,7 +32,7 @@ internal sealed class MainForm : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 160F));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < layout.RowCount; i++)
         {
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 12.5F));
         }
@@ -54,9 +54,9 @@ internal sealed class MainForm : Form
         TableLayoutPanel outputRow = new() { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
         outputRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         outputRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80F));
-        Button saveDialog = new() { Text = "参照...", Dock = DockStyle.Fill };
+        Button browseOutput = new() { Text = "参照...", Dock = DockStyle.Fill };
         outputRow.Controls.Add(outputPath, 0, 0);
-        outputRow.Controls.Add(saveDialog, 1, 0);
+        outputRow.Controls.Add(browseOutput, 1, 0);
         layout.Controls.Add(outputRow, 1, 3);
         FlowLayoutPanel options = new() { Dock = DockStyle.Fill, WrapContents = false };
         options.Controls.Add(trim);
@@ -87,7 +87,7 @@ internal sealed class MainForm : Form
                 m7rPath.Text = dialog.SelectedPath;
             }
         };
-        saveDialog.Click += (_, _) =>
+        browseOutput.Click += (_, _) =>
         {
             using SaveFileDialog dialog = new() { Filter = "ROM (*.ROM)|*.ROM|すべてのファイル (*.*)|*.*", FileName = outputPath.Text, OverwritePrompt = false };
             if (dialog.ShowDialog(this) == DialogResult.OK)

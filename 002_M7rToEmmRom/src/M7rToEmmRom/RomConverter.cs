@@ -52,7 +52,7 @@ public static class WaveReader
 
         ushort channels = 0, bits = 0, format = 0, align = 0;
         uint rate = 0;
-        byte[] samples = null;
+        byte[]? samples = null;
         var hasFormat = false;
         while (file.Position < end)
         {
@@ -60,8 +60,8 @@ public static class WaveReader
             var id = ReadId(reader);
             uint size = reader.ReadUInt32();
             // Odd-sized chunks carry one pad byte.
-            long dataEnd = file.Position + size + (size & 1);
-            if (dataEnd > end) throw new InvalidDataException("WAVE チャンクが途中で切れています。");
+            long chunkEnd = file.Position + size + (size & 1);
+            if (chunkEnd > end) throw new InvalidDataException("WAVE チャンクが途中で切れています。");
             switch (id)
             {
                 // Only the first fmt and data chunks are used; later ones are skipped.
@@ -76,7 +76,7 @@ public static class WaveReader
                     samples = reader.ReadBytes((int)size); break;
             }
             // Seeking to the chunk end skips any fmt extension and pad byte.
-            file.Position = dataEnd;
+            file.Position = chunkEnd;
         }
         if (!hasFormat || samples is null || samples.Length == 0) throw new InvalidDataException("fmt / data チャンクがないか、音声が空です。");
         if (format != 1 || channels != 1 || bits != 8 || align != 1 || rate == 0) throw new InvalidDataException("符号なし 8 bit・モノラルの PCM WAVE を指定してください。");
@@ -137,13 +137,13 @@ public static class RomConverter
         var files = GetFiles(directory);
         var wave = WaveReader.Read(wavePath);
         // The count must fit the 16-bit header field.
-        if (files.Length > 65535) throw new InvalidDataException("画像枚数が 16 bit ヘッダの上限を超えています。");
+        if (files.Length > ushort.MaxValue) throw new InvalidDataException("画像枚数が 16 bit ヘッダの上限を超えています。");
         if (mode.Fps == 0 && files.Length > 2) throw new InvalidDataException("0 fps の m7r は 2 枚以下にしてください。");
         // Exact bytes per file: 250 rasters of 9 bytes (2000 screen bytes plus 250 samples), the
         // rest of the first frame, then the repeat frames. NTSC 30 gives 2000 + 262 + 1 × 262 =
         // 2524. At 0 fps the whole sound replaces the repeat frames.
-        long worst = ScreenSize + mode.LinesPerFrame + (mode.Fps == 0 ? wave.Samples.Length : (mode.MaxFps / mode.Fps - 1L) * mode.LinesPerFrame);
-        long total = 4L + worst * files.Length;
+        long bytesPerFile = ScreenSize + mode.LinesPerFrame + (mode.Fps == 0 ? wave.Samples.Length : (mode.MaxFps / mode.Fps - 1L) * mode.LinesPerFrame);
+        long total = 4L + bytesPerFile * files.Length;
         // Checking the exact total first keeps every later write inside the 16 MiB array.
         if (total > RomSize) throw new InvalidDataException($"データが 16 MiB を超えます ({total:N0} バイト)。");
 
