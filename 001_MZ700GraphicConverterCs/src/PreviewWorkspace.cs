@@ -60,8 +60,7 @@ public sealed class PreviewWorkspace:UserControl
   control.DragEnter+=(_,e)=>UpdateDrop(pane,e);control.DragOver+=(_,e)=>UpdateDrop(pane,e);control.DragLeave+=(_,_)=>ClearDrop();
   control.DragDrop+=(_,e)=>
   {
-   PreviewPane? source=ReadDrag(e.Data);
-   if(source is PreviewPane dragged)
+   if(ReadDrag(e.Data) is PreviewPane dragged)
    {
     Point point=panes[pane].PointToClient(new Point(e.X,e.Y));DockStyle side=GetSide(panes[pane],point);ClearDrop();MovePane(dragged,pane,side);return;
    }
@@ -153,11 +152,11 @@ public sealed class PreviewWorkspace:UserControl
   int size=(branch.Orientation==Orientation.Vertical?split.Width:split.Height)-split.SplitterWidth;
   // A collapsed side makes SplitterDistance meaningless, so the stored fraction is kept.
   double fraction=split.Panel1Collapsed||split.Panel2Collapsed?branch.Fraction:(double)split.SplitterDistance/Math.Max(1,size);
-  int preparedWidth=334+SystemInformation.VerticalScrollBarWidth+2;
+  int compactWidth=334+SystemInformation.VerticalScrollBarWidth+2;
   // Compact is kept only while the second panel still has the fixed Prepared width within one
   // pixel, for example 334+17+2=353 with a 17-pixel scroll bar. Any manual resize or pane move
   // drops it.
-  bool compact=preserveCompact&&branch.Compact&&Math.Abs(size-split.SplitterDistance-preparedWidth)<=1;
+  bool compact=preserveCompact&&branch.Compact&&Math.Abs(size-split.SplitterDistance-compactWidth)<=1;
   return branch with{First=CaptureSizes(branch.First,preserveCompact),Second=CaptureSizes(branch.Second,preserveCompact),Fraction=fraction,Compact=compact};
  }
  static LayoutNode Map(LayoutNode node,Func<PreviewPane,LayoutNode> map)=>node switch
@@ -201,7 +200,7 @@ public sealed class PreviewWorkspace:UserControl
    if(control is SplitContainer split){Arrange(split.Panel1);Arrange(split.Panel2);}
    else if(control is SplitterPanel panel)foreach(Control child in panel.Controls)Arrange(child);
   }
-  foreach(Control control in Controls.OfType<Control>())Arrange(control);
+  foreach(Control control in Controls)Arrange(control);
  }
  Control Build(LayoutNode node,Size size)
  {
@@ -261,8 +260,8 @@ public sealed class PreviewWorkspace:UserControl
   Panel prepared=panes[PreviewPane.Prepared];
   // Fitting applies only when Prepared sits directly in a horizontal split and both of its sides
   // are shown.
-  if(prepared.Parent is not SplitterPanel leftPane||leftPane.Parent is not SplitContainer center||center.IsDisposed
-   ||center.Orientation!=Orientation.Horizontal||center.Panel1Collapsed||center.Panel2Collapsed)return;
+  if(prepared.Parent is not SplitterPanel splitPanel||splitPanel.Parent is not SplitContainer split||split.IsDisposed
+   ||split.Orientation!=Orientation.Horizontal||split.Panel1Collapsed||split.Panel2Collapsed)return;
   fittingPrepared=true;
   try
   {
@@ -272,12 +271,12 @@ public sealed class PreviewWorkspace:UserControl
    // The title height and the 3D border, taken as Height minus ClientSize.Height, are added to the
    // image height.
    int preferred=(int)Math.Round(image.Height*scale)+title+prepared.Height-prepared.ClientSize.Height;
-   int total=center.ClientSize.Height-center.SplitterWidth;
-   int minimum=center.Panel1MinSize,maximum=total-center.Panel2MinSize;
+   int total=split.ClientSize.Height-split.SplitterWidth;
+   int minimum=split.Panel1MinSize,maximum=total-split.Panel2MinSize;
    // When Prepared is the lower panel, the distance is measured from the top, so the remainder is
    // used.
-   if(maximum>=minimum)center.SplitterDistance=Math.Clamp(ReferenceEquals(leftPane,center.Panel1)?preferred:total-preferred,minimum,maximum);
-   center.PerformLayout();leftPane.PerformLayout();prepared.PerformLayout();
+   if(maximum>=minimum)split.SplitterDistance=Math.Clamp(ReferenceEquals(splitPanel,split.Panel1)?preferred:total-preferred,minimum,maximum);
+   split.PerformLayout();splitPanel.PerformLayout();prepared.PerformLayout();
   }
   finally{fittingPrepared=false;}
  }

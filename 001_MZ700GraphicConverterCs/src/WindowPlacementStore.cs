@@ -107,7 +107,7 @@ public sealed class WindowPlacementStore(string path)
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
-    public static System.Drawing.Rectangle FitToScreens(WindowPlacement placement, IReadOnlyList<System.Drawing.Rectangle> workingAreas)
+    public static Rectangle FitToScreens(WindowPlacement placement, IReadOnlyList<Rectangle> workingAreas)
     {
         // An empty list would leave no screen to fit the window onto, so it throws instead.
         if (workingAreas.Count == 0) throw new ArgumentException("表示可能な画面がありません。", nameof(workingAreas));
@@ -125,7 +125,7 @@ public sealed class WindowPlacementStore(string path)
         var height = Math.Clamp(placement.Height, Math.Min(SystemInformation.MinimumWindowSize.Height, area.Height), area.Height);
         // Size is fixed before position, so Right - width is never left of Left and the whole
         // window fits.
-        return new System.Drawing.Rectangle(
+        return new Rectangle(
             Math.Clamp(placement.X, area.Left, area.Right - width),
             Math.Clamp(placement.Y, area.Top, area.Bottom - height),
             width,
